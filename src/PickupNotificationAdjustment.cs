@@ -483,7 +483,7 @@ namespace PickupNotificationAdjustment
             catch (Exception e)
             {
                 if (harmony != null)
-                    harmony.UnpatchSelf();
+                    harmony.UnpatchAll(Id);
                 Enabled.Value = false;
                 Logger.LogError("Pickup feed could not start; original notifications remain enabled. " + e);
             }
@@ -605,7 +605,7 @@ namespace PickupNotificationAdjustment
         private void OnDestroy()
         {
             if (harmony != null)
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(Id);
             foreach (FeedView view in feeds.Values)
                 if (view)
                     Destroy(view);
