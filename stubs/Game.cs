@@ -126,13 +126,21 @@ public class CharacterInventory : MonoBehaviour
         return EquippedAmmunition;
     }
 
-    // Silver coins become carried silver; a first bag is worn; with autoStack set, a batch of the
-    // equipped ammunition tops up the equipped stack; the rest goes into the pouch.
+    // With autoStack set, a batch of the equipped ammunition first tops up the equipped stack. Silver
+    // coins become carried silver, a first bag is worn, the rest goes into the pouch.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TakeItem(Item item, bool autoStack)
     {
-        int quantity = item.IsStackable ? item.RemainingAmount : 1;
         Ammunition equipped = GetEquippedAmmunition();
+        if (autoStack && equipped && item != equipped && item.ItemID == equipped.ItemID)
+        {
+            int moved = Math.Min(item.RemainingAmount, equipped.MaxStackAmount - equipped.RemainingAmount);
+            equipped.RemainingAmount += moved;
+            item.RemainingAmount -= moved;
+            if (item.RemainingAmount == 0)
+                return;
+        }
+        int quantity = item.IsStackable ? item.RemainingAmount : 1;
         if (item is Currency)
             Pouch.ContainedSilver += quantity;
         else if (item is Bag bag && !HasABag)
@@ -142,16 +150,7 @@ public class CharacterInventory : MonoBehaviour
             EquippedBag = bag;
         }
         else
-        {
-            if (autoStack && equipped && item != equipped && item.ItemID == equipped.ItemID)
-            {
-                int moved = Math.Min(item.RemainingAmount, equipped.MaxStackAmount - equipped.RemainingAmount);
-                equipped.RemainingAmount += moved;
-                item.RemainingAmount -= moved;
-            }
-            if (item.RemainingAmount > 0)
-                Pouch.AddItem(item);
-        }
+            Pouch.AddItem(item);
         item.ChangeOwner(m_character);
         NotifyItemTake(item, quantity);
     }
