@@ -330,7 +330,7 @@ namespace UnityEngine.UI
     {
         public string text = "";
         public Font font;
-        public int fontSize = 14, resizeTextMinSize, resizeTextMaxSize;
+        public int fontSize, resizeTextMinSize, resizeTextMaxSize;
         public bool supportRichText = true, resizeTextForBestFit;
         public TextAnchor alignment;
         public HorizontalWrapMode horizontalOverflow;
