@@ -143,9 +143,11 @@ public sealed class Host
         return int.Parse(text, CultureInfo.InvariantCulture);
     }
 
-    public RectTransform Feed => UI.GetComponent<FeedView>() ? Traverse.Create(UI.GetComponent<FeedView>()).Field<RectTransform>("root").Value : null;
+    private Traverse View => Traverse.Create(UI.GetComponent<FeedView>());
 
-    public int Waiting => Feed ? Traverse.Create(UI.GetComponent<FeedView>()).Field("queue").Property<int>("PendingCount").Value : 0;
+    public RectTransform Feed => UI.GetComponent<FeedView>() ? View.Field<RectTransform>("root").Value : null;
+
+    public int Waiting => Feed ? View.Field("queue").Property<int>("PendingCount").Value : 0;
 
     // The rows a player sees: those shown while the feed panel itself is shown.
     public Text[] Labels => Feed && Feed.GetComponent<CanvasGroup>().alpha > 0f ? Feed.GetComponentsInChildren<Text>(false) : new Text[0];
