@@ -549,8 +549,7 @@ namespace PickupNotificationAdjustment
                 return false;
             try
             {
-                FeedView feed = Instance.GetFeed(c);
-                feed.Receive(item.ItemID, item.Name, item.ItemIcon, amount, actual);
+                Instance.GetFeed(c).Receive(item.ItemID, item.Name, item.ItemIcon, amount, actual);
                 return true;
             }
             catch (Exception e)
