@@ -594,9 +594,9 @@ namespace PickupNotificationAdjustment
         {
             // Entries whose UI or view was destroyed are pruned each frame.
             List<CharacterUI> stale = new List<CharacterUI>();
-            foreach (KeyValuePair<CharacterUI, FeedView> item in feeds)
-                if (!item.Key || !item.Value)
-                    stale.Add(item.Key);
+            foreach (KeyValuePair<CharacterUI, FeedView> pair in feeds)
+                if (!pair.Key || !pair.Value)
+                    stale.Add(pair.Key);
             foreach (CharacterUI key in stale)
                 feeds.Remove(key);
         }
